@@ -20,10 +20,7 @@ namespace ZalbeVik.WebInstaller.Tests
         public ServidorDeTeste(Action<HttpListenerContext, int> responder)
         {
             _responder = responder;
-            TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
-            livre.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)livre.LocalEndpoint).Port + "/";
-            livre.Stop();
+            Url = "http://127.0.0.1:" + PortaLivre() + "/";
             _listener.Prefixes.Add(Url);
             _listener.Start();
             Task.Run(Atender);
@@ -40,6 +37,16 @@ namespace ZalbeVik.WebInstaller.Tests
                     return new List<Pedido>(_pedidos);
                 }
             }
+        }
+
+        /// <summary>uma porta de 127.0.0.1 onde ninguem escuta.</summary>
+        public static int PortaLivre()
+        {
+            TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
+            livre.Start();
+            int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+            livre.Stop();
+            return porta;
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 
 using Xunit;
@@ -35,17 +34,13 @@ namespace ZalbeVik.WebInstaller.Tests
         [Fact]
         public async Task Falha_do_rastreamento_vira_aviso_e_nao_lanca()
         {
-            TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
-            livre.Start();
-            int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
-            livre.Stop();
             string log = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log");
             Registro anterior = Registro.Atual;
             Registro.Atual = new Registro(log);
 
             try
             {
-                await new Tracker(new HttpClient(), "http://127.0.0.1:" + porta + "/").SendAsync("Iniciando");
+                await new Tracker(new HttpClient(), "http://127.0.0.1:" + ServidorDeTeste.PortaLivre() + "/").SendAsync("Iniciando");
             }
             finally
             {
