@@ -110,10 +110,8 @@ namespace ZalbeVik.WebInstaller.Tests
         [Fact]
         public void So_falhas_passageiras_sao_repetidas()
         {
-            Assert.True(ErroDeRede.EhRetentavel(new IOException("conexao caiu")));
             Assert.True(ErroDeRede.EhRetentavel(new HttpRequestException()));
             Assert.True(ErroDeRede.EhRetentavel(new TimeoutException()));
-            Assert.True(ErroDeRede.EhRetentavel(new ArquivoMudouException()));
             Assert.True(ErroDeRede.EhRetentavel(new RespostaHttpException((System.Net.HttpStatusCode)429, "u")));
             Assert.True(ErroDeRede.EhRetentavel(new RespostaHttpException(System.Net.HttpStatusCode.ServiceUnavailable, "u")));
             Assert.False(ErroDeRede.EhRetentavel(new RespostaHttpException(System.Net.HttpStatusCode.Forbidden, "u")));

@@ -122,7 +122,6 @@ namespace ZalbeVik.WebInstaller.Tests
         public Pedido(HttpListenerRequest req)
         {
             Metodo = req.HttpMethod;
-            Caminho = req.Url.AbsolutePath;
             Range = req.Headers["Range"];
             IfRange = req.Headers["If-Range"];
             using (StreamReader leitor = new StreamReader(req.InputStream))
@@ -132,8 +131,6 @@ namespace ZalbeVik.WebInstaller.Tests
         }
 
         public string Metodo { get; }
-
-        public string Caminho { get; }
 
         public string Range { get; }
 
