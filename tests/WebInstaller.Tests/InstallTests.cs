@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 
 using Microsoft.Win32;
@@ -28,17 +30,14 @@ namespace ZalbeVik.WebInstaller.Tests
             AppPaths.WorkFolderOverride = _pasta;
         }
 
-        private InstallOrchestrator Orquestrador(string bloqueando = null, int codigo = 0, bool instalado = true)
+        private InstallOrchestrator Orquestrador(string bloqueando = null, int codigo = 0, bool instalado = true, DownloadDelegate baixar = null)
         {
             InstallOrchestrator orq = new InstallOrchestrator(
-                (url, destino, progresso, ct) =>
+                baixar ?? ((url, destino, progresso, ct) =>
                 {
-                    _baixados.Add(url + " -> " + destino);
-                    progresso.Report(new DownloadProgress { Percent = 50, BytesPerSecond = 1024 * 1024 });
-                    progresso.Report(new DownloadProgress { Percent = -1, BytesReceived = 3 * 1024 * 1024 });
-                    progresso.Report(new DownloadProgress { Aviso = "retomando" });
+                    _baixados.Add(url);
                     return Task.CompletedTask;
-                },
+                }),
                 exe => instalado,
                 exe => Local,
                 (exe, iss) =>
@@ -59,20 +58,45 @@ namespace ZalbeVik.WebInstaller.Tests
         [Fact]
         public async Task Instalacao_baixa_roda_confere_e_abre_o_produto()
         {
-            InstallOrchestrator orq = Orquestrador();
+            byte[] respostas = Encoding.ASCII.GetBytes("[Setup]\n");
+            byte[] setup = new byte[200000];
+            new Random(3).NextBytes(setup);
 
-            await orq.RunAsync(IssUrl, ExeName, "Fácil", "Padaria");
+            // o .iss sem tamanho (chunked); o setup cai no meio da primeira vez
+            using (ServidorDeTeste servidor = new ServidorDeTeste((ctx, n) =>
+            {
+                if (ctx.Request.Url.AbsolutePath == "/setup/setup_facil.iss")
+                {
+                    ctx.Response.SendChunked = true;
+                    ctx.Response.OutputStream.Write(respostas, 0, respostas.Length);
+                    ctx.Response.Close();
+                }
+                else if (ctx.Request.Url.AbsolutePath == "/setup/setup_facil.exe")
+                {
+                    ServidorDeTeste.Servir(ctx, setup, "\"v1\"", n == 2 ? 100000 : -1);
+                }
+                else
+                {
+                    ctx.Response.StatusCode = 404;
+                    ctx.Response.Close();
+                }
+            }))
+            {
+                InstallOrchestrator orq = Orquestrador(baixar: new Downloader(new HttpClient(), t => TimeSpan.Zero).DownloadAsync);
 
-            string iss = Path.Combine(_pasta, "Ini", "setup_facil.iss");
-            string exe = Path.Combine(_pasta, "setup_facil.exe");
-            Assert.True(orq.ProdutoAberto);
-            Assert.Equal(new[] { IssUrl + " -> " + iss, "https://downloads.test/setup/setup_facil.exe -> " + exe }, _baixados);
-            Assert.Equal(new[] { exe + " " + iss }, _rodados);
-            Assert.Equal(new[] { Path.Combine(Local, ExeName) + " Padaria" }, _abertos);
-            Assert.True(Directory.Exists(Path.Combine(_pasta, "Ini")));
-            Assert.Contains("Baixando: 50% (1,0 MB/s)", _status);
-            Assert.Contains("Baixando: 3,0 MB recebidos (0,0 MB/s)", _status);
-            Assert.Contains("retomando", _status);
+                await orq.RunAsync(servidor.Url + "setup/setup_facil.iss", ExeName, "Fácil", "Padaria");
+
+                string iss = Path.Combine(_pasta, "Ini", "setup_facil.iss");
+                string exe = Path.Combine(_pasta, "setup_facil.exe");
+                Assert.True(orq.ProdutoAberto);
+                Assert.Equal(respostas, File.ReadAllBytes(iss));
+                Assert.Equal(setup, File.ReadAllBytes(exe));
+                Assert.Equal(new[] { exe + " " + iss }, _rodados);
+                Assert.Equal(new[] { Path.Combine(Local, ExeName) + " Padaria" }, _abertos);
+                Assert.Contains(_status, s => s.StartsWith("Baixando: 0,0 MB recebidos", StringComparison.Ordinal));
+                Assert.Contains(_status, s => s.StartsWith("Retomando o download", StringComparison.Ordinal));
+                Assert.Contains(_status, s => s.StartsWith("Baixando: 100%", StringComparison.Ordinal));
+            }
         }
 
         [Theory]
