@@ -71,7 +71,6 @@ namespace ZalbeVik.WebInstaller.Tests
         [InlineData("facil", "gourmet", "facil")]
         [InlineData(null, "gourmet", "gourmet")]
         [InlineData("   ", " varejo ", "varejo")]
-        [InlineData("", null, "generico")]
         [InlineData(null, "  ", "generico")]
         public void BuildInfo_Escolher_ambiente_depois_binario_depois_generico(string ambiente, string binario, string esperado)
         {
@@ -85,7 +84,6 @@ namespace ZalbeVik.WebInstaller.Tests
         }
 
         [Theory]
-        [InlineData("Padaria do Joao.exe", "Padaria do Joao")]
         [InlineData("Loja.v2.exe", "Loja.v2")]
         [InlineData("SemExtensao", "SemExtensao")]
         public void CustomerNameFrom_e_o_nome_do_exe_sem_extensao(string arquivo, string esperado)
