@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 
 using Xunit;
@@ -23,9 +24,13 @@ namespace ZalbeVik.WebInstaller.Tests
             new Random(7).NextBytes(_dados);
         }
 
-        private Task Baixar(ServidorDeTeste servidor, long folgaDeDisco = 0)
+        private Task Baixar(ServidorDeTeste servidor, long folgaDeDisco = 0, int janelaMs = 300000)
         {
-            Downloader downloader = new Downloader(new HttpClient(), t => TimeSpan.Zero) { FolgaDeDisco = folgaDeDisco };
+            Downloader downloader = new Downloader(new HttpClient(), t => TimeSpan.Zero)
+            {
+                FolgaDeDisco = folgaDeDisco,
+                JanelaDeTentativas = TimeSpan.FromMilliseconds(janelaMs)
+            };
             return downloader.DownloadAsync(servidor.Url + "setup.exe", _destino, new Coletor(_progresso));
         }
 
@@ -47,9 +52,17 @@ namespace ZalbeVik.WebInstaller.Tests
         public async Task Corpo_cortado_retoma_com_Range_e_If_Range()
         {
             using (ServidorDeTeste servidor = new ServidorDeTeste((ctx, n) =>
-                ServidorDeTeste.Servir(ctx, _dados, "\"v1\"", n == 1 ? Corte : -1)))
             {
-                await Baixar(servidor);
+                if (n == 1)
+                {
+                    // a conexao cai quando o download ja dura mais que a janela de tentativas
+                    Thread.Sleep(500);
+                }
+
+                ServidorDeTeste.Servir(ctx, _dados, "\"v1\"", n == 1 ? Corte : -1);
+            }))
+            {
+                await Baixar(servidor, 0, 200);
 
                 List<Pedido> pedidos = servidor.Pedidos;
                 Assert.Equal(2, pedidos.Count);

@@ -135,7 +135,8 @@ namespace ZalbeVik.WebInstaller.Services
         {
             // grava em arquivo temporario e só renomeia ao concluir, para nunca deixar um instalador inteiro mas corrompido no lugar.
             Estado e = new Estado { Temp = destino + ".part" };
-            Stopwatch relogioTotal = Stopwatch.StartNew();
+            Stopwatch relogioFalhas = new Stopwatch();
+            long lidosNaFalha = -1;
             int tentativa = 0;
 
             try
@@ -159,8 +160,15 @@ namespace ZalbeVik.WebInstaller.Services
                             throw;
                         }
 
-                        // teto por tempo, nao por quantidade de tentativas.
-                        if (relogioTotal.Elapsed >= JanelaDeTentativas)
+                        // teto por tempo, nao por quantidade de tentativas, contado da primeira falha
+                        // sem bytes novos desde a anterior: um download longo nao gasta a janela.
+                        if (e.Lidos != lidosNaFalha)
+                        {
+                            lidosNaFalha = e.Lidos;
+                            relogioFalhas.Restart();
+                        }
+
+                        if (relogioFalhas.Elapsed >= JanelaDeTentativas)
                         {
                             throw;
                         }
