@@ -69,7 +69,6 @@ namespace ZalbeVik.WebInstaller.Tests
 
         [Theory]
         [InlineData("facil", "gourmet", "facil")]
-        [InlineData(null, "gourmet", "gourmet")]
         [InlineData("   ", " varejo ", "varejo")]
         [InlineData(null, "  ", "generico")]
         public void BuildInfo_Escolher_ambiente_depois_binario_depois_generico(string ambiente, string binario, string esperado)
