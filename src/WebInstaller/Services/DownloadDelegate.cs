@@ -1,11 +1,10 @@
 using System;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 
 namespace ZalbeVik.WebInstaller.Services
 {
-    public delegate System.Threading.Tasks.Task DownloadDelegate(
+    public delegate Task DownloadDelegate(
         string url, string destino,
         IProgress<DownloadProgress> progresso, CancellationToken ct);
 }
