@@ -93,9 +93,8 @@ namespace ZalbeVik.WebInstaller.Services
             }
 
             double segundos = Math.Pow(2, tentativa - 1);
-            double limite = 30 * Math.Pow(2d, 0);
             double espera = 1000d * segundos;
-            return TimeSpan.FromMilliseconds(Math.Min(espera, limite * 1000d));
+            return TimeSpan.FromMilliseconds(Math.Min(espera, 30 * 1000d));
         }
 
         /// <summary>
@@ -261,7 +260,7 @@ namespace ZalbeVik.WebInstaller.Services
                         ? resp.Content.Headers.ContentLength
                         : (resp.Content.Headers.ContentRange != null
                             ? resp.Content.Headers.ContentRange.Length
-                            : (long?)null);
+                            : null);
 
                     ConferirEspaco(e, Path.GetDirectoryName(Path.GetFullPath(e.Temp)));
 
