@@ -137,7 +137,7 @@ namespace ZalbeVik.WebInstaller
                 };
                 brush.Freeze();
 
-                await Dispatcher.InvokeAsync<Brush>(() => Raiz.Background = brush);
+                await Dispatcher.InvokeAsync(() => Raiz.Background = brush);
             }
             catch (Exception)
             {
@@ -167,7 +167,7 @@ namespace ZalbeVik.WebInstaller
                 InstallerRunner.AbrirProdutoAsync,
                 ProcessGuard.FindBlockingRunning);
 
-            orq.StatusChanged += s => Dispatcher.Invoke(new Action(() => DefinirStatus(s)));
+            orq.StatusChanged += s => Dispatcher.Invoke(() => DefinirStatus(s));
 
             try
             {
